@@ -10,6 +10,8 @@ namespace System.Runtime.CompilerServices
     [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
     internal sealed partial class RefSafetyRulesAttribute : System.Attribute
     {
+        public readonly int Version;
+
         /// <summary>
         /// An int constructor is all that is needed for the attribute to be instantiated when it
         /// appears on a referencing module.

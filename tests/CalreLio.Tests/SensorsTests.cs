@@ -3,6 +3,7 @@ using Xunit;
 
 namespace CalreLio.Tests
 {
+    [Collection("processes")]
     public class SensorsTests
     {
         private static Child Sensors(string args) { return new Child(Child.Out("sensors.exe"), args); }

@@ -51,17 +51,24 @@ namespace CalreLio.Tests
             Process.Start("mono-service", "-l:" + lockFile + " -d:" + dir + " CalreLio.Service.exe").WaitForExit();
             for (var i = 0; i < 100 && !File.Exists(lockFile); i++) Thread.Sleep(100);
             var service = int.Parse(File.ReadAllText(lockFile).Trim());
-            using (var client = Child.PipeClient())
+            try
             {
-                client.Send(Sub("7", ",\"intervalMs\":1000"));
-                Assert.StartsWith("{\"id\":\"7\",\"frame\":{\"ok\":true", client.Next());
-                var helper = OneHelper(service);
-                Process.Start("kill", service.ToString()).WaitForExit();
-                for (var i = 0; i < 150 && Alive(service); i++) Thread.Sleep(100);
-                Assert.False(Alive(service));
-                Assert.False(Alive(helper.Item1));
+                using (var client = Child.PipeClient())
+                {
+                    client.Send(Sub("7", ",\"intervalMs\":1000"));
+                    Assert.StartsWith("{\"id\":\"7\",\"frame\":{\"ok\":true", client.Next());
+                    var helper = OneHelper(service);
+                    Process.Start("kill", service.ToString()).WaitForExit();
+                    for (var i = 0; i < 150 && Alive(service); i++) Thread.Sleep(100);
+                    Assert.False(Alive(service));
+                    Assert.False(Alive(helper.Item1));
+                }
             }
-            File.Delete(lockFile);
+            finally
+            {
+                if (Alive(service)) Process.Start("kill", service.ToString()).WaitForExit();
+                File.Delete(lockFile);
+            }
         }
 
         [Fact]

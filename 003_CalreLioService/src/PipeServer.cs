@@ -5,8 +5,6 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32.SafeHandles;
@@ -43,7 +41,7 @@ namespace CalreLio.Service
         {
             while (_running)
             {
-                var pipe = NewInstance();
+                var pipe = new NamedPipeServerStream(_name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 _waiting = pipe;
                 try { pipe.WaitForConnection(); }
                 catch (Exception e)
@@ -57,18 +55,6 @@ namespace CalreLio.Service
                 lock (_conns) _conns.Add(conn);
                 new Thread(() => Serve(conn)) { IsBackground = true, Name = "pipe client" }.Start();
             }
-        }
-
-        private NamedPipeServerStream NewInstance()
-        {
-            const int max = NamedPipeServerStream.MaxAllowedServerInstances;
-            if (Environment.OSVersion.Platform == PlatformID.Unix)
-                return new NamedPipeServerStream(_name, PipeDirection.InOut, max, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            // A service's pipe lets other users only read by default; the client check below decides who is answered.
-            var security = new PipeSecurity();
-            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
-            return new NamedPipeServerStream(_name, PipeDirection.InOut, max, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
         }
 
         private void Serve(Connection conn)
@@ -85,7 +71,6 @@ namespace CalreLio.Service
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
-                    if (line.Trim().Length == 0) continue;
                     var job = new Job { Line = line, Id = Json.Str(line, "id"), Conn = conn };
                     conn.BeginJob(job.Id);
                     if (!Sensors.Handle(job)) conn.EndJob(job.Id);

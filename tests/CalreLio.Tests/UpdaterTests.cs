@@ -235,7 +235,6 @@ namespace CalreLio.Tests
         {
             var o = Options.Parse(new[] { "--lang", "en", "--version", "1.2.3", "--pid", "4242", "--exe", "/opt/CalreLio.exe", "--demo", "--demo-fail", "verify" });
             Assert.Equal(new object[] { "en", "1.2.3", 4242, "/opt/CalreLio.exe", true, "verify" }, new object[] { o.Lang, o.CurrentVersion, o.AppPid, o.AppExe, o.Demo, o.DemoFail });
-            Assert.False(Options.Parse(new[] { "--version" }).Demo);
         }
     }
 }

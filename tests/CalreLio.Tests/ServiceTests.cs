@@ -59,14 +59,17 @@ namespace CalreLio.Tests
                     Assert.StartsWith("{\"id\":\"7\",\"frame\":{\"ok\":true", client.Next());
                     var helper = OneHelper(service);
                     Process.Start("kill", service.ToString()).WaitForExit();
-                    for (var i = 0; i < 150 && Alive(service); i++) Thread.Sleep(100);
-                    Assert.False(Alive(service));
+                    // mono-service removes its lock file once OnStop has returned; Mono's own
+                    // shutdown can then wait on an idle pool thread for up to a minute.
+                    for (var i = 0; i < 150 && File.Exists(lockFile); i++) Thread.Sleep(100);
+                    Assert.False(File.Exists(lockFile));
+                    for (var i = 0; i < 30 && Alive(helper.Item1); i++) Thread.Sleep(100);
                     Assert.False(Alive(helper.Item1));
                 }
             }
             finally
             {
-                if (Alive(service)) Process.Start("kill", service.ToString()).WaitForExit();
+                if (Alive(service)) Process.Start("kill", "-9 " + service).WaitForExit();
                 File.Delete(lockFile);
             }
         }
@@ -86,10 +89,11 @@ namespace CalreLio.Tests
                 a.Send(Sub("3", ",\"intervalMs\":3000"));
                 var helper = OneHelper(Me);
                 Assert.EndsWith("--watch 1000", helper.Item2);
-                // Three intervals between frames as they arrived.
-                var frames = b.WaitLines(b.Lines.Count + 4);
-                Assert.All(frames.Skip(frames.Count - 4), f => Assert.StartsWith("{\"id\":\"2\",\"frame\":{\"ok\":true", f.Item2));
-                Assert.InRange(frames[frames.Count - 1].Item1 - frames[frames.Count - 4].Item1, 2400, 4200);
+                // Six intervals between frames as they arrived, past the restart's first frames,
+                // which can come together.
+                var frames = b.WaitLines(b.Lines.Count + 8);
+                Assert.All(frames.Skip(frames.Count - 7), f => Assert.StartsWith("{\"id\":\"2\",\"frame\":{\"ok\":true", f.Item2));
+                Assert.InRange(frames[frames.Count - 1].Item1 - frames[frames.Count - 7].Item1, 5000, 7500);
                 Assert.Equal(helper, OneHelper(Me));
             }
         }

@@ -62,13 +62,14 @@ namespace CalreLio.Updater
         {
             for (var attempt = 1; ; attempt++)
             {
-                if (attempt > 1) onRetry(attempt);
                 try
                 {
                     return await Task.Run(work, token);
                 }
                 catch (Exception e) when (attempt < Attempts && !token.IsCancellationRequested && IsDropped(e))
                 {
+                    // The next attempt is shown for the length of its wait.
+                    onRetry(attempt + 1);
                     await Task.Delay(RetryDelayMs, token);
                 }
             }

@@ -92,9 +92,12 @@ namespace CalreLio.Tests
         public async Task ADroppedDownloadResumesWithARangeRequest()
         {
             var data = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray();
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            long retriedAt = 0, resumedAt = 0;
             _handle = ctx =>
             {
                 var range = ctx.Request.Headers["Range"];
+                resumedAt = clock.ElapsedMilliseconds;
                 if (range == null)
                 {
                     // Promises the whole file, sends a third of it and drops the connection.
@@ -114,13 +117,16 @@ namespace CalreLio.Tests
             File.Delete(Path.Combine(Path.GetTempPath(), "CalreLio-9.9.9-resume-setup.exe"));
             var retries = new List<int>();
             long last = 0;
-            var path = await UpdateService.DownloadAsync(info, (got, total) => { Assert.Equal(data.Length, total); last = got; }, retries.Add, CancellationToken.None);
+            var path = await UpdateService.DownloadAsync(info, (got, total) => { Assert.Equal(data.Length, total); last = got; },
+                a => { retries.Add(a); retriedAt = clock.ElapsedMilliseconds; }, CancellationToken.None);
             try
             {
                 Assert.Equal(data, File.ReadAllBytes(path));
                 Assert.Equal(new[] { 2 }, retries);
                 Assert.Equal(new[] { "", "bytes=100000-" }, _ranges);
                 Assert.Equal(data.Length, last);
+                // The attempt is reported when its 2 s wait begins, not as the request goes out.
+                Assert.True(resumedAt - retriedAt > 1000, retriedAt + " ms -> " + resumedAt + " ms");
             }
             finally { File.Delete(path); }
         }

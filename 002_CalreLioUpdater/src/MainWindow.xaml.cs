@@ -462,8 +462,8 @@ namespace CalreLio.Updater
                     ManualBox.Visibility = Visibility.Visible;
                     AddButton(_s["close"], false, CloseAndLaunch);
 
-                    // _errorCode is only set by RunAsync's catch. A failure reported through
-                    // Fail() keeps the code from the previous failure.
+                    // _errorCode is cleared where a run starts and set by RunAsync's catch, so a
+                    // failure reported through Fail() has none.
                     if (_errorCode == "still_running")
                     {
                         // The app refused to close: offer to close it now
@@ -915,11 +915,12 @@ namespace CalreLio.Updater
 
         private async Task RunAsync()
         {
-            // Retry after a failed check has no release yet, so it checks first. It stops if the
-            // check still produced nothing.
-            if (_info == null) { await CheckAsync(); if (_info == null) return; }
+            // Retry after a failed check has no release yet, so it checks again and stops on the
+            // pane the check shows; Start on Confirm then runs the update.
+            if (_info == null) { await CheckAsync(); return; }
 
             _error = "";
+            _errorCode = "";
             // Each run gets a fresh token, so a cancel from an earlier run cannot stop this one.
             _cts?.Dispose();
             _cts = new CancellationTokenSource();

@@ -54,7 +54,8 @@ namespace CalreLio.Service
                     {
                         // Clearing the stamp and length means a file that reappears is always
                         // read, whatever its timestamp.
-                        if (_dirs.Count > 0) { _dirs = new List<string>(); _stamp = DateTime.MinValue; _len = -1; }
+                        if (_dirs.Count > 0) _dirs = new List<string>();
+                        _stamp = DateTime.MinValue; _len = -1;
                         return _dirs;
                     }
                     var fi = new FileInfo(file);

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using CalreLio.Service;
 using Xunit;
@@ -190,6 +191,7 @@ namespace CalreLio.Tests
         [Fact]
         public void TheTrustListCountsOnlyExecutablesAndIsRefusedWhenItsOwnerCannotBeRead()
         {
+            const string refused = " is not owned by SYSTEM or an administrator";
             var dir = Path.Combine(Path.GetTempPath(), "calrelio-trusted-" + Me);
             Directory.CreateDirectory(dir);
             File.Delete(Paths.TrustedClientsFile);
@@ -200,7 +202,16 @@ namespace CalreLio.Tests
             {
                 Assert.False(Trust.IsAllowedClient(Path.Combine(dir, "a.sh")));
                 Assert.False(Trust.IsAllowedClient(Path.Combine(dir, "a.exe")));
-                Assert.Contains("WARN trust list ignored - " + Paths.TrustedClientsFile + " is not owned by SYSTEM or an administrator", File.ReadAllText(Paths.LogFile));
+                Assert.Contains("WARN trust list ignored - " + Paths.TrustedClientsFile + refused, File.ReadAllText(Paths.LogFile));
+                // Deleted and put back unchanged, as a copy keeps the write time: it is read again.
+                var refusals = Regex.Matches(File.ReadAllText(Paths.LogFile), refused).Count;
+                var written = File.GetLastWriteTimeUtc(Paths.TrustedClientsFile);
+                File.Delete(Paths.TrustedClientsFile);
+                Assert.False(Trust.IsAllowedClient(Path.Combine(dir, "a.exe")));
+                File.WriteAllText(Paths.TrustedClientsFile, dir + " # tools\n");
+                File.SetLastWriteTimeUtc(Paths.TrustedClientsFile, written);
+                Assert.False(Trust.IsAllowedClient(Path.Combine(dir, "a.exe")));
+                Assert.Equal(refusals + 1, Regex.Matches(File.ReadAllText(Paths.LogFile), refused).Count);
             }
             finally { File.Delete(Paths.TrustedClientsFile); }
         }

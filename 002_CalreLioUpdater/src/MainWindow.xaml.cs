@@ -954,9 +954,11 @@ namespace CalreLio.Updater
                     shownAtMs = now;
                     // The report arrives off the UI thread. Background priority lets a backlog of
                     // updates give way to input and rendering, and each update still carries its
-                    // own received and total values.
+                    // own received and total values. One still queued when the run has moved on
+                    // from Download is dropped, so it cannot put the window back on Download.
                     Dispatcher.InvokeAsync(() =>
                     {
+                        if (_step != Step.Download) return;
                         // An unknown total (0 or less) leaves the bar at the start of the download
                         // stage, while the byte text still counts up.
                         double inner = total > 0 ? received * 100.0 / total : 0;

@@ -24,6 +24,7 @@ namespace CalreLio.Service
         private static Process _child;
         private static int _intervalMs;
         private static Timer _linger;
+        private static Timer _restart;   // held, so the pending restart is not collected before it fires
 
         public static bool Handle(Job job)        // true while the subscription runs
         {
@@ -46,6 +47,7 @@ namespace CalreLio.Service
             var exe = Paths.SensorsExeResolved();
             if (!File.Exists(exe)) { job.Conn.Error(job.Id, "not-found", "sensors.exe"); return false; }
 
+            bool started;
             lock (Gate)
             {
                 // Disposing the pending linger keeps it from stopping the child this subscriber is
@@ -57,7 +59,12 @@ namespace CalreLio.Service
                 // subscriber shares the running rate, e.g. a 10000 child stays up when a 15000
                 // subscriber joins.
                 if (_child == null || min < _intervalMs) Start(exe, min);
+                // A helper that could not start sends no frames, so this subscriber, added above,
+                // is dropped and told.
+                started = _child != null;
+                if (!started) Subs.RemoveAt(Subs.Count - 1);
             }
+            if (!started) { job.Conn.Error(job.Id, "start-failed", "sensors.exe"); return false; }
             return true;
         }
 
@@ -102,7 +109,7 @@ namespace CalreLio.Service
                         _child = null;
                         if (Subs.Count == 0) return;               // drained - nothing to supervise, no restart
                         Log.Warn("sensors helper exited (code " + SafeExit(p) + ") - restarting in 3 s");
-                        new Timer(_ =>
+                        _restart = new Timer(_ =>
                         {
                             lock (Gate)
                             {

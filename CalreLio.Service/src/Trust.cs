@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.AccessControl;
 using System.Security.Principal;
-using System.Threading;
 
 namespace CalreLio.Service
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
@@ -16,12 +15,9 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using WpfButton = System.Windows.Controls.Button;
 using WpfGrid = System.Windows.Controls.Grid;
-using WpfImage = System.Windows.Controls.Image;
-using WpfPanel = System.Windows.Controls.Panel;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfColor = System.Windows.Media.Color;
 using WpfPoint = System.Windows.Point;
-using WpfColorConverter = System.Windows.Media.ColorConverter;
 
 namespace CalreLio.Updater
 {

@@ -1,5 +1,3 @@
-using System;
-
 namespace CalreLio.Updater
 {
     // What the app starts the updater with:

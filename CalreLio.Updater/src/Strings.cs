@@ -1,11 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Windows;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Media.Effects;
 
 namespace CalreLio.Updater
 {

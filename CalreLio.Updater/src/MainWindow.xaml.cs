@@ -114,7 +114,7 @@ namespace CalreLio.Updater
 
             ManualTitle.Text = _s["manual_title"];
             ManualText.Text = _s["manual_text"];
-            ManualUrl.Text = "https://support.example".Replace("https://", "");
+            ManualUrl.Text = UpdateService.Server.Replace("https://", "");
             ManualOpen.Content = _s["manual_open"];
             ManualCopy.Content = _s["manual_copy"];
             ManualOpen.Click += delegate { UpdateService.OpenSite(); };
@@ -122,7 +122,7 @@ namespace CalreLio.Updater
             {
                 try
                 {
-                    Clipboard.SetText("https://support.example");
+                    Clipboard.SetText(UpdateService.Server);
                     ManualCopy.Content = _s["manual_copied"];
                 }
                 catch { }
@@ -840,7 +840,7 @@ namespace CalreLio.Updater
                 if (_opt.DemoFail == "retry")
                 {
                     // Show retry attempts 2 and 3, then finish the download.
-                    for (int a = 2; a <= 3; a++)
+                    for (int a = 2; a <= UpdateService.Attempts; a++)
                     { OnRetry(a); await Nap(1600); }
                     for (int i = 18; i <= 40; i++)
                     {
@@ -1072,9 +1072,9 @@ namespace CalreLio.Updater
         private void OnRetry(int attempt)
         {
             // Invoke rather than BeginInvoke, so the attempt text is shown before the retry
-            // continues. The total shown is a fixed 3.
+            // continues.
             Dispatcher.Invoke(() => StatusText.Text = string.Format(_s["st_retry"],
-                attempt, 3));
+                attempt, UpdateService.Attempts));
         }
 
         private void Fail()

@@ -21,7 +21,7 @@ namespace CalreLio.Updater
         // The update server, as the window shows it.
         public static string Server = "https://support.example";
 
-        private const int Attempts = 3;
+        public const int Attempts = 3;
         private const int TimeoutMs = 30000;
         private const int RetryDelayMs = 2000;
 

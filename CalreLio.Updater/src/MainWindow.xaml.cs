@@ -60,7 +60,7 @@ namespace CalreLio.Updater
 
         // A hint that replaces the default one on the failure pane once.
         // null means no override.
-        private string MessageHintOverride;
+        private string _messageHintOverride;
 
         public MainWindow(Options opt)
         {
@@ -146,12 +146,12 @@ namespace CalreLio.Updater
                 Focus();
                 // ApplicationIdle runs after the activation and the first render have been
                 // processed, so the window is already in front when Topmost is dropped.
-                Dispatcher.BeginInvoke((Action)(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     // The window may already be closing by the time this runs, so a failure here
                     // is ignored.
                     try { Topmost = false; } catch { }
-                }), DispatcherPriority.ApplicationIdle);
+                }, DispatcherPriority.ApplicationIdle);
             }
             catch { }
         }
@@ -317,9 +317,7 @@ namespace CalreLio.Updater
                     Content = _s["doc_" + doc],
                     Style = (Style)FindResource("LinkButton")
                 };
-                // Each handler keeps its own document name.
-                string captured = doc;
-                b.Click += delegate { ShowLegal(captured); };
+                b.Click += delegate { ShowLegal(doc); };
                 LegalLinks.Children.Add(b);
             }
         }
@@ -561,7 +559,7 @@ namespace CalreLio.Updater
             if (cell.Ripple != null) return;
 
             cell.Halo.BorderBrush = tone;
-            var outQuint = new CubicEase { EasingMode = EasingMode.EaseOut };
+            var outCubic = new CubicEase { EasingMode = EasingMode.EaseOut };
             var period = TimeSpan.FromSeconds(1.8);
 
             // Halo: grow 1.0 -> 1.9 over the period; it fades in to 0.55 by
@@ -569,7 +567,7 @@ namespace CalreLio.Updater
             var ripple = new Storyboard { RepeatBehavior = RepeatBehavior.Forever };
             void Swell(string path)
             {
-                var a = new DoubleAnimation(1, 1.9, new Duration(period)) { EasingFunction = outQuint };
+                var a = new DoubleAnimation(1, 1.9, new Duration(period)) { EasingFunction = outCubic };
                 Storyboard.SetTarget(a, cell.Halo);
                 Storyboard.SetTargetProperty(a, new PropertyPath(path));
                 ripple.Children.Add(a);
@@ -579,7 +577,7 @@ namespace CalreLio.Updater
             var fade = new DoubleAnimationUsingKeyFrames { Duration = new Duration(period) };
             fade.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromPercent(0)));
             fade.KeyFrames.Add(new LinearDoubleKeyFrame(0.55, KeyTime.FromPercent(0.18)));
-            fade.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromPercent(1)) { EasingFunction = outQuint });
+            fade.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromPercent(1)) { EasingFunction = outCubic });
             Storyboard.SetTarget(fade, cell.Halo);
             Storyboard.SetTargetProperty(fade, new PropertyPath("Opacity"));
             ripple.Children.Add(fade);
@@ -798,11 +796,11 @@ namespace CalreLio.Updater
                 // is expected to echo back an unknown key.
                 _error = "err_" + cls.Code; _error = _s[_error] == _error ? _s["err_unknown"] : _s[_error];
                 _step = Step.Failed;
-                MessageHintOverride = _s["err_check"];
+                _messageHintOverride = _s["err_check"];
             }
             Render();
             // The hint override lands after Render(), which sets the default.
-            if (MessageHintOverride != null) { MessageHint.Text = MessageHintOverride; MessageHintOverride = null; }
+            if (_messageHintOverride != null) { MessageHint.Text = _messageHintOverride; _messageHintOverride = null; }
         }
 
         private static string NextVersion(string v)

@@ -23,8 +23,7 @@ namespace CalreLio.Sensors
             var memory = false;
             for (var i = 0; i < args.Length; i++)
             {
-                var arg = args[i];
-                switch (arg)
+                switch (args[i])
                 {
                     case "--watch":
                         watch = true;
